@@ -116,8 +116,9 @@ namespace torneTec.Common.Matlab.Stubs
             string masterSetup = softwarePath + "torneTec Master Setup";
             SetValue(Registry.LocalMachine, masterSetup, "ActiveVersion", version);
             SetValue(Registry.LocalMachine, masterSetup + @"\" + version, "ActiveSet", set);
-            SetValue(Registry.LocalMachine, masterSetup + @"\" + version + @"\" + set, "torneTecPath", tornetecPath);
-            SetValue(Registry.LocalMachine, masterSetup + @"\" + version + @"\" + set, "MatlabDir", matlabDir);
+            string setKey = masterSetup + @"\" + version + @"\" + set;
+            SetValue(Registry.LocalMachine, setKey, "torneTecPath", tornetecPath);
+            SetValue(Registry.LocalMachine, setKey, "MatlabDir", matlabDir);
         }
 
         /// <summary>
