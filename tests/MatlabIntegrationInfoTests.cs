@@ -37,8 +37,7 @@ namespace torneTec.Common.Matlab.Tests
 
             File.Delete(Path.Combine(MatlabHostStandIn.TorneTecProgramData, "CustomInstallationSets", "CustomInstallationSets.xml"));
             info.Initialize();
-            Assert.False(info.IsProperlyInitialized(out errorCode, out errorMessage));
-            Assert.Equal(MatlabIntegrationErrorCode.UnexpectedFailure, errorCode);
+            Assert.True(info.IsProperlyInitialized(out errorCode, out errorMessage));
 
             File.WriteAllText(IntegrationFile, "<MatlabIntegrationInfo>");
             IMatlabIntegrationInfo corrupted = Provider.CreateMatlabIntegrationInfo();
@@ -110,6 +109,14 @@ namespace torneTec.Common.Matlab.Tests
 
             saved.ClearIntegrated(targetLink, matlab64);
             Assert.False(saved.IsIntegrated(targetLink, matlab64));
+
+            // A hook that cannot be added fails the save and leaves the saved integrations.
+            using (File.Open(Path.Combine(matlab32, "toolbox", "local", "matlabrc.m"), FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                saved.SetIntegrated(otherTargetLink, matlab32);
+                Assert.Throws<InstallServiceException>(() => saved.SaveChanges());
+            }
+            Assert.True(Initialized().IsIntegrated(newer, matlab64));
         }
 
         [Fact]

@@ -151,7 +151,6 @@ public class MatlabIntegrationInfo : IMatlabIntegrationInfo
       settings.Indent = true;
       settings.IndentChars = "  ";
       settings.NewLineOnAttributes = true;
-      writer = XmlWriter.Create(SerializationFilePath, settings);
 
       XmlDocument document = new XmlDocument();
       XmlNode MatlabIntegrationInfoNode =
@@ -217,6 +216,7 @@ public class MatlabIntegrationInfo : IMatlabIntegrationInfo
         }
       }
 
+      writer = XmlWriter.Create(SerializationFilePath, settings);
       document.Save(writer);
 
       Trace.WriteLine(" --> SaveChanges successfully finished.");
@@ -503,8 +503,10 @@ public class MatlabIntegrationInfo : IMatlabIntegrationInfo
                     result.Add(tornetecRoot);
                   }
                 }
+                activeSetKey.Close();
               }
             }
+            activeVersionKey.Close();
           }
         }
       }
@@ -910,14 +912,18 @@ public class MatlabIntegrationInfo : IMatlabIntegrationInfo
             Registry.LocalMachine.OpenSubKey(tornetecKeyPath + @"\" + subKeyName);
           string installationRoot =
             (string)instanceKey.GetValue(@"InstallationRoot");
+          instanceKey.Close();
 
           AdddSPACEInstallationSet(installationRoot);
         }
+        tornetecInstallationInstancesKey.Close();
       }
 
-      // Read the custom installation sets.
-      foreach (XElement customInstallationSet in XElement.Load(
-        CustomInstallationSetsFile).Elements(XName.Get("CustomInstallationSet")))
+      // Read the custom installation sets; a machine without custom sets has no such file.
+      IEnumerable<XElement> customInstallationSets = File.Exists(CustomInstallationSetsFile) ?
+        XElement.Load(CustomInstallationSetsFile).Elements(XName.Get("CustomInstallationSet")) :
+        Enumerable.Empty<XElement>();
+      foreach (XElement customInstallationSet in customInstallationSets)
       {
         string installationRoot =
           customInstallationSet.Attribute(XName.Get(@"InstallationRoot")).Value;

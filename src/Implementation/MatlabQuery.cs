@@ -27,14 +27,17 @@ namespace torneTec.Common.Matlab.Implementation
                 if (k != null)
                 {
                     string version = (string) k.GetValue(string.Empty);
+                    k.Close();
                     k = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(version + "\\CLSID");
                     if (k != null)
                     {
                         string clsid = (string) k.GetValue(string.Empty);
+                        k.Close();
                         k = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey("CLSID\\" + clsid + "\\LocalServer32");
                         if (k != null)
                         {
                             string matlabPath = (string) k.GetValue(string.Empty);
+                            k.Close();
                             // The LocalServer32 value is the executable path followed by the
                             // "/MLAutomation" switch. Stripping the switch and the trailing spaces
                             // leaves a path that can be matched against the install folders.
@@ -44,11 +47,10 @@ namespace torneTec.Common.Matlab.Implementation
                             // registered here is never matched and the result stays empty.
                             foreach (string matlabInstallation in ((IMatlabQuery)this).GetLocalMatlabInstallations(MatlabPlatformFilter.MatlabX86))
                             {
-                                // This is a case-insensitive substring test, so the first listed
-                                // install folder contained in the server path wins. If one folder
-                                // is a prefix of another (for example "C:\M" and "C:\M2"), the
-                                // order of the list decides which one is returned.
-                                if (matlabPath.ToLower().Contains(matlabInstallation.ToLower()))
+                                // This is a case-insensitive substring test of the install folder
+                                // followed by a separator, so a folder that is a prefix of another
+                                // (for example "C:\M" and "C:\M2") does not match the other's server.
+                                if (matlabPath.ToLower().Contains(matlabInstallation.ToLower() + Path.DirectorySeparatorChar))
                                 {
                                     activeMatlab = matlabInstallation;
                                     break;
