@@ -45,7 +45,7 @@ namespace torneTec.Common.Matlab.Implementation
                             matlabPath = matlabPath.TrimEnd(' ');
                             // Only x86 installations are searched, so an active 64-bit MATLAB
                             // registered here is never matched and the result stays empty.
-                            foreach (string matlabInstallation in ((IMatlabQuery)this).GetLocalMatlabInstallations(MatlabPlatformFilter.MatlabX86))
+                            foreach (string matlabInstallation in GetLocalMatlabInstallations(MatlabPlatformFilter.MatlabX86))
                             {
                                 // This is a case-insensitive substring test of the install folder
                                 // followed by a separator, so a folder that is a prefix of another
