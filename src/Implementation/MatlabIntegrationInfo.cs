@@ -298,7 +298,7 @@ public class MatlabIntegrationInfo : IMatlabIntegrationInfo
   {
     VerifyInitialized();
 
-    bool isIntegrated = CheckIdzIntegration(installationSetRoot, matlabRoot);
+    bool isIntegrated = IsIntegratedInConfiguration(installationSetRoot, matlabRoot);
     if (!isIntegrated)
     {
       isIntegrated = IsClassicTornetecIntegrated(installationSetRoot, matlabRoot);
@@ -534,7 +534,7 @@ public class MatlabIntegrationInfo : IMatlabIntegrationInfo
 
     SetCurrentInstallationSetRoot(installationSetRoot);
 
-    if (!CheckIdzIntegration(installationSetRoot, matlabRoot))
+    if (!IsIntegratedInConfiguration(installationSetRoot, matlabRoot))
     {
       MatlabTornetecInstallationPair pair =
         new MatlabTornetecInstallationPair(installationSetRoot, matlabRoot, true);
@@ -807,7 +807,7 @@ public class MatlabIntegrationInfo : IMatlabIntegrationInfo
   private void AddInstallationPair(string installationSetRoot, string matlabRoot,
     bool isPreferredMatlab)
   {
-    if (!CheckIdzIntegration(installationSetRoot, matlabRoot))
+    if (!IsIntegratedInConfiguration(installationSetRoot, matlabRoot))
     {
       Trace.WriteLine(string.Format(
         "AddInstallationPair: {0} - {1}  {2}", installationSetRoot, matlabRoot,
@@ -1141,7 +1141,7 @@ public class MatlabIntegrationInfo : IMatlabIntegrationInfo
   /// Is <code>true</code>, if the given MATLAB installation is stored in the
   /// current configuration file.
   /// </summary>
-  private bool CheckIdzIntegration(string installationSetRoot, string matlabRoot)
+  private bool IsIntegratedInConfiguration(string installationSetRoot, string matlabRoot)
   {
     bool isIntegrated = false;
     foreach (MatlabTornetecInstallationPair pair in matlabTornetecInstallationPairs)
