@@ -1273,27 +1273,27 @@ public class MatlabIntegrationInfo : IMatlabIntegrationInfo
 
     List<CommonAce> implicitDenyDaclAces = new List<CommonAce>();
     List<CommonAce> implicitDenyObjectDaclAces = new List<CommonAce>();
-    List<CommonAce> inheritedDenyDaclAces = new List<CommonAce>();
-    List<CommonAce> inheritedAllowDaclAces = new List<CommonAce>();
-    List<CommonAce> inheritedAllowCompoundDaclAces = new List<CommonAce>();
+    List<CommonAce> inheritedDaclAces = new List<CommonAce>();
+    List<CommonAce> implicitAllowDaclAces = new List<CommonAce>();
+    List<CommonAce> implicitAllowObjectDaclAces = new List<CommonAce>();
 
     foreach (CommonAce ace in descriptor.DiscretionaryAcl)
     {
       if ((ace.AceFlags & AceFlags.Inherited) == AceFlags.Inherited)
       {
-        inheritedDenyDaclAces.Add(ace);
+        inheritedDaclAces.Add(ace);
         continue;
       }
       switch (ace.AceType)
       {
         case AceType.AccessAllowed:
-          inheritedAllowDaclAces.Add(ace);
+          implicitAllowDaclAces.Add(ace);
           break;
         case AceType.AccessDenied:
           implicitDenyDaclAces.Add(ace);
           break;
         case AceType.AccessAllowedObject:
-          inheritedAllowCompoundDaclAces.Add(ace);
+          implicitAllowObjectDaclAces.Add(ace);
           break;
         case AceType.AccessDeniedObject:
           implicitDenyObjectDaclAces.Add(ace);
@@ -1307,9 +1307,9 @@ public class MatlabIntegrationInfo : IMatlabIntegrationInfo
 
     implicitDenyDaclAces.ForEach(x => newDacl.InsertAce(aceIndex++, x));
     implicitDenyObjectDaclAces.ForEach(x => newDacl.InsertAce(aceIndex++, x));
-    inheritedAllowDaclAces.ForEach(x => newDacl.InsertAce(aceIndex++, x));
-    inheritedAllowCompoundDaclAces.ForEach(x => newDacl.InsertAce(aceIndex++, x));
-    inheritedDenyDaclAces.ForEach(x => newDacl.InsertAce(aceIndex++, x));
+    implicitAllowDaclAces.ForEach(x => newDacl.InsertAce(aceIndex++, x));
+    implicitAllowObjectDaclAces.ForEach(x => newDacl.InsertAce(aceIndex++, x));
+    inheritedDaclAces.ForEach(x => newDacl.InsertAce(aceIndex++, x));
 
     if (aceIndex != descriptor.DiscretionaryAcl.Count)
     {
