@@ -1100,16 +1100,16 @@ public class MatlabIntegrationInfo : IMatlabIntegrationInfo
   {
     if (!string.IsNullOrEmpty(currentInstallationSetRoot))
     {
-      List<string> matlabInstallations = new List<string>();
+      List<string> integratedMatlabInstallations = new List<string>();
 
       foreach (MatlabTornetecInstallationPair singlePair in matlabTornetecInstallationPairs)
       {
         if (singlePair.InstallationSetRoot == currentInstallationSetRoot)
         {
-          matlabInstallations.Add(singlePair.MatlabInstallationRoot);
+          integratedMatlabInstallations.Add(singlePair.MatlabInstallationRoot);
         }
       }
-      foreach (string singleInstallation in matlabInstallations)
+      foreach (string singleInstallation in integratedMatlabInstallations)
       {
         RemoveIntegrationOfSameInstallationSetKind(currentInstallationSetRoot, singleInstallation);
       }
